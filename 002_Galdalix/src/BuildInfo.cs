@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "b6d39edf2c758d4929f37fce5a8133ab9c60e184fb849e44c30fa2141d9848aa";
+            "8fbe1ef6a8978a2bccfa43c31c20555d9e69133a79e82118244d6dd2c04d60e7";
     }
 }

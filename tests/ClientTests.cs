@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace Galdalix.Tests
+{
+    public class ClientTests
+    {
+        [Fact]
+        public void SelfTestPassesTheUrlRules()
+        {
+            Assert.Equal(0, Program.Main(new[] { "--self-test" }));
+        }
+    }
+}
