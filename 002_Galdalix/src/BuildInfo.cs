@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "8fbe1ef6a8978a2bccfa43c31c20555d9e69133a79e82118244d6dd2c04d60e7";
+            "781485e77e7ff5c36ae15f62631e0be601f187c4283b84206375252664fe51b9";
     }
 }
