@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "781485e77e7ff5c36ae15f62631e0be601f187c4283b84206375252664fe51b9";
+            "5a87109aa8f29219a368c8e01bba8fab69415f9dfbeacfad970c191bbed64512";
     }
 }
