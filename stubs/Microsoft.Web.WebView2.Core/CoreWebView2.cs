@@ -74,10 +74,19 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
+        /// <summary>
+        /// Draws the shown page's texts where they stand; Mono's DrawToBitmap leaves child controls out.
+        /// </summary>
         private Bitmap Snapshot()
         {
             var image = new Bitmap(Math.Max(1, view.Width), Math.Max(1, view.Height));
-            view.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+            using (Graphics graphics = Graphics.FromImage(image))
+            {
+                graphics.Clear(view.BackColor);
+                foreach (Control page in view.Controls)
+                    foreach (Control item in page.Controls)
+                        TextRenderer.DrawText(graphics, item.Text, item.Font, new Point(page.Left + item.Left, page.Top + item.Top), item is LinkLabel link ? link.LinkColor : item.ForeColor);
+            }
             return image;
         }
 
