@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "5a87109aa8f29219a368c8e01bba8fab69415f9dfbeacfad970c191bbed64512";
+            "5c9fa4b949ccf48d54772a5a33bdca9085ee37faec49fa6b88230d7e93131f77";
     }
 }
