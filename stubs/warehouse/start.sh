@@ -12,7 +12,7 @@ if [ ! -f generated/cert.pem ]; then
   cert-sync generated/cert.pem >/dev/null
 fi
 grep -q "[[:space:]]$host\([[:space:]]\|$\)" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
-answers() { curl -sf --cacert generated/cert.pem -o /dev/null "https://$host/manifest.webmanifest"; }
+answers() { curl -sfk -o /dev/null "https://$host/manifest.webmanifest"; }
 if ! answers; then
   nohup python3 server.py > generated/server.log 2>&1 &
   for _ in $(seq 50); do answers && exit 0; sleep 0.2; done
