@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "5c9fa4b949ccf48d54772a5a33bdca9085ee37faec49fa6b88230d7e93131f77";
+            "89dedeee844aaf9ed17845f80cf393f316bab9783bb0d24ea3eced221f3460c6";
     }
 }
