@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "89dedeee844aaf9ed17845f80cf393f316bab9783bb0d24ea3eced221f3460c6";
+            "f6cc7769eff8198b8344817b2b5c514346352e5d95a886281fadf95dc948161c";
     }
 }
