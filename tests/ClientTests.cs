@@ -38,9 +38,9 @@ namespace Galdalix.Tests
         {
             OnMainWindow(async window => {
                 var core = window.Controls.OfType<WebView2>().Single().CoreWebView2;
-                await Until(() => core.Source == "https://sklad.galdalix.example/");
+                await Until("home page", () => core.Source == "https://sklad.galdalix.example/");
                 // The stand-in's manifest names 1.1.0, newer than 1.0.2.
-                await Until(() => window.Controls.OfType<ToolStrip>().SelectMany(s => s.Items.Cast<ToolStripItem>())
+                await Until("update button", () => window.Controls.OfType<ToolStrip>().SelectMany(s => s.Items.Cast<ToolStripItem>())
                     .Any(i => i.Text == "Скачать обновление 1.1.0" && i.Available));
 
                 bool completed = false;
@@ -53,7 +53,7 @@ namespace Galdalix.Tests
                     .OfType<LinkLabel>().Single(l => l.Text == "Накладная №17");
                 typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(document, new object[] { new LinkLabelLinkClickedEventArgs(document.Links[0]) });
-                await Until(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "Документ — GALDALIX" &&
+                await Until("document window", () => Application.OpenForms.Cast<Form>().Any(f => f.Text == "Документ — GALDALIX" &&
                     f.Controls.OfType<WebView2>().Single().CoreWebView2.Source.EndsWith("/docs/nakladnaya-17.html")));
             });
         }
@@ -98,10 +98,10 @@ namespace Galdalix.Tests
             if (failure != null) throw new Exception("in the window", failure);
         }
 
-        private static async Task Until(Func<bool> condition)
+        private static async Task Until(string what, Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++) await Task.Delay(100);
-            Assert.True(condition());
+            Assert.True(condition(), what);
         }
     }
 }
