@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "f6cc7769eff8198b8344817b2b5c514346352e5d95a886281fadf95dc948161c";
+            "99a1e0791fff89c44bf5a8d54faf05844c7680c2743ac7f5d6d408b9db3193ea";
     }
 }

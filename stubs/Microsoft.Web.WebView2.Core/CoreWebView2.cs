@@ -112,8 +112,11 @@ namespace Microsoft.Web.WebView2.Core
             if (page != null)
             {
                 Source = uri;
-                if (step == 1) history.RemoveRange(current + 1, history.Count - current - 1);
-                if (step == 1) history.Add(uri);
+                if (step == 1)
+                {
+                    history.RemoveRange(current + 1, history.Count - current - 1);
+                    history.Add(uri);
+                }
                 current += step;
                 if (step != 0) HistoryChanged?.Invoke(this, null);
                 Show(new Uri(uri), page);
