@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "99a1e0791fff89c44bf5a8d54faf05844c7680c2743ac7f5d6d408b9db3193ea";
+            "9af702dbaac1d9d65f4dd89ce5e4860d7e67fd404f21d2d88cac091299540db3";
     }
 }

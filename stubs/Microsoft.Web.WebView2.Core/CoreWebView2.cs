@@ -147,11 +147,12 @@ namespace Microsoft.Web.WebView2.Core
             panel.Controls.Add(new Label { Text = title.Success ? Text(title.Groups[1].Value) : address.AbsoluteUri, AutoSize = true, Font = new Font(view.Font.FontFamily, 16, FontStyle.Bold), Margin = new Padding(0, 0, 0, 12) });
             foreach (Match anchor in Regex.Matches(page, @"<a\b([^>]*)>(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
-                string href = Attribute(anchor.Groups[1].Value, "href");
+                string attributes = anchor.Groups[1].Value;
+                string href = Attribute(attributes, "href");
                 if (href == null) continue;
                 string target = new Uri(address, href).AbsoluteUri;
-                bool blank = Attribute(anchor.Groups[1].Value, "target") == "_blank";
-                string download = Attribute(anchor.Groups[1].Value, "download");
+                bool blank = Attribute(attributes, "target") == "_blank";
+                string download = Attribute(attributes, "download");
                 var link = new LinkLabel { Text = Text(anchor.Groups[2].Value), AutoSize = true, Margin = new Padding(0, 4, 0, 4) };
                 // What a browser does with a user's click on the link.
                 link.LinkClicked += delegate {
