@@ -26,7 +26,7 @@ namespace Galdalix.Tests
         [Fact]
         public void SmokeTestLoadsTheWarehouseAndWritesItsPreview()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "galdalix-smoke-" + Guid.NewGuid().ToString("N"));
+            string folder = SetupTests.NewFolder();
             Assert.Equal(0, SetupTests.Run(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GALDALIX.exe"), "--smoke-test", folder));
             Assert.StartsWith("OK", File.ReadAllText(Path.Combine(folder, "result.txt")));
             Assert.True(new FileInfo(Path.Combine(folder, "preview.png")).Length > 0);

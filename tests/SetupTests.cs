@@ -34,7 +34,7 @@ namespace Galdalix.Tests
             }
         }
 
-        private static string NewFolder()
+        internal static string NewFolder()
         {
             return Path.Combine(Path.GetTempPath(), "galdalix-test-" + Guid.NewGuid().ToString("N"));
         }
