@@ -26,10 +26,10 @@ namespace Galdalix.Tests
         {
             get
             {
-                // tests/bin/CONFIGURATION/net48 → 002_Galdalix/bin/CONFIGURATION/net48
+                // tests/bin/CONFIGURATION/net48 → GALDALIX-Setup/bin/CONFIGURATION/net48
                 string here = AppDomain.CurrentDomain.BaseDirectory;
                 string configuration = new DirectoryInfo(here).Parent.Name;
-                return Path.GetFullPath(Path.Combine(here, "..", "..", "..", "..", "002_Galdalix",
+                return Path.GetFullPath(Path.Combine(here, "..", "..", "..", "..", "GALDALIX-Setup",
                     "bin", configuration, "net48", "GALDALIX-Setup.exe"));
             }
         }
