@@ -26,7 +26,7 @@ namespace Galdalix {
     public static bool Document(string value) {
       // Besides trusted pages, allows blob URLs from the trusted origin (case-sensitive prefix)
       // and about:blank.
-      return Trusted(value) || value.StartsWith("blob:https://sklad.galdalix.example/", StringComparison.Ordinal) || value == "about:blank";
+      return Trusted(value) || value.StartsWith("blob:" + Home, StringComparison.Ordinal) || value == "about:blank";
     }
     public static void OpenBrowser(string url) {
       Uri uri;
@@ -84,7 +84,7 @@ namespace Galdalix {
     [STAThread]
     public static int Main(string[] args) {
       if (args.Length == 1 && args[0] == "--self-test") {
-        bool ok = AppInfo.Trusted("https://sklad.galdalix.example/") &&
+        bool ok = AppInfo.Trusted(AppInfo.Home) &&
           !AppInfo.Trusted("https://sklad.galdalix.example.evil.test/") &&
           !AppInfo.Trusted("http://sklad.galdalix.example/") &&
           !AppInfo.Trusted("https://user@sklad.galdalix.example/") &&

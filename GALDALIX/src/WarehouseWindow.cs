@@ -41,7 +41,7 @@ namespace Galdalix
             var tools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(4, 0, 4, 0), BackColor = Color.FromArgb(13, 103, 93), ForeColor = Color.White };
             back.Click += delegate { if (web.CoreWebView2 != null && web.CoreWebView2.CanGoBack) web.CoreWebView2.GoBack(); }; tools.Items.Add(back);
             var homeButton = new ToolStripButton("Склад");
-            homeButton.Click += delegate { if (web.CoreWebView2 != null) web.CoreWebView2.Navigate("https://sklad.galdalix.example/"); }; tools.Items.Add(homeButton);
+            homeButton.Click += delegate { if (web.CoreWebView2 != null) web.CoreWebView2.Navigate(AppInfo.Home); }; tools.Items.Add(homeButton);
             var reload = new ToolStripButton("Обновить");
             reload.Click += delegate { if (web.CoreWebView2 != null) web.CoreWebView2.Reload(); }; tools.Items.Add(reload);
             var print = new ToolStripButton("Печать");
@@ -56,8 +56,8 @@ namespace Galdalix
             var startup = new ToolStripMenuItem("Запускать при входе в Windows") { CheckOnClick = true, Checked = AppInfo.AutoStartEnabled(Application.ExecutablePath), Enabled = smoke == null && !popup };
             startup.CheckedChanged += delegate { try { AppInfo.SetAutoStart(Application.ExecutablePath, startup.Checked); } catch { MessageBox.Show(this, "Не удалось изменить автозапуск.", "GALDALIX"); } };
             settings.DropDownItems.Add(startup);
-            var browser = new ToolStripMenuItem("Открыть склад в браузере"); browser.Click += delegate { AppInfo.OpenBrowser("https://sklad.galdalix.example/"); }; settings.DropDownItems.Add(browser);
-            var about = new ToolStripMenuItem("О приложении"); about.Click += delegate { MessageBox.Show(this, "GALDALIX для Windows 1.0.2\n\nРаботает с вашим складом по защищённому соединению.\nНужны интернет и доступный сервер склада.\nИзменения сайта появляются автоматически.\nПечать выполняется с выбором принтера.", "GALDALIX"); };
+            var browser = new ToolStripMenuItem("Открыть склад в браузере"); browser.Click += delegate { AppInfo.OpenBrowser(AppInfo.Home); }; settings.DropDownItems.Add(browser);
+            var about = new ToolStripMenuItem("О приложении"); about.Click += delegate { MessageBox.Show(this, "GALDALIX для Windows " + AppInfo.Version + "\n\nРаботает с вашим складом по защищённому соединению.\nНужны интернет и доступный сервер склада.\nИзменения сайта появляются автоматически.\nПечать выполняется с выбором принтера.", "GALDALIX"); };
             settings.DropDownItems.Add(about); tools.Items.Add(settings);
             foreach (ToolStripItem item in tools.Items) item.ForeColor = Color.White;
             var bar = new StatusStrip { Visible = false }; bar.Items.Add(status);
@@ -97,13 +97,13 @@ FormClosed += delegate { updateTimer.Dispose(); if (smokeTimeout != null) smokeT
             {
                 Version latest = await Task.Run(delegate
                 {
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://sklad.galdalix.example/manifest.webmanifest");
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AppInfo.Home + "manifest.webmanifest");
                     // With redirects off, a redirect comes back as a non-200 status and is
                     // rejected below.
                     request.AllowAutoRedirect = false;
                     request.Timeout = 8000;
                     request.ReadWriteTimeout = 8000;
-                    request.UserAgent = "Mozilla/5.0 GALDALIX/1.0.2";
+                    request.UserAgent = "Mozilla/5.0 GALDALIX/" + AppInfo.Version;
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
                         // Only a declared length above 16384 bytes is rejected here.
@@ -123,7 +123,7 @@ FormClosed += delegate { updateTimer.Dispose(); if (smokeTimeout != null) smokeT
                 update.Text = "Скачать обновление " + latest;
                 // Version compares numerically, so "1.0.10" counts as newer than "1.0.2", which a
                 // string comparison would get wrong.
-                update.Visible = latest.CompareTo(Version.Parse("1.0.2")) > 0;
+                update.Visible = latest.CompareTo(Version.Parse(AppInfo.Version)) > 0;
                 if (interactive && !update.Visible) MessageBox.Show(this, "Установлена актуальная версия.", "GALDALIX");
             }
             catch { if (interactive && !IsDisposed) MessageBox.Show(this, "Не удалось проверить обновления. Попробуйте позже.", "GALDALIX"); }
@@ -225,7 +225,7 @@ FormClosed += delegate { updateTimer.Dispose(); if (smokeTimeout != null) smokeT
                     core.ProcessFailed += delegate { status.Text = "Окно приложения остановилось. Закройте его и откройте GALDALIX снова."; };
                     // A smoke run that reaches no trusted page fails after 45 seconds.
                     if (smoke != null) { Directory.CreateDirectory(smoke); smokeTimeout = new Timer { Interval = 45000 }; smokeTimeout.Tick += delegate { SmokeResult("Timed out waiting for warehouse", false); }; smokeTimeout.Start(); }
-                    if (navigate) core.Navigate("https://sklad.galdalix.example/");
+                    if (navigate) core.Navigate(AppInfo.Home);
                 }
             }
             catch (Exception ex)
@@ -233,8 +233,8 @@ FormClosed += delegate { updateTimer.Dispose(); if (smokeTimeout != null) smokeT
                 // Smoke runs record the failure and exit without showing dialogs.
                 if (smoke != null) { SmokeResult(ex.GetType().Name + ": " + ex.Message, false); return; }
                 status.Text = "Не удалось запустить окно склада.";
-                string message = ex is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ? "Для работы нужен Microsoft Edge WebView2 Runtime. Открыть страницу Microsoft для установки?" : "Не удалось открыть приложение. Можно попробовать обновить Microsoft Edge WebView2 Runtime. Открыть страницу Microsoft?";
-                if (MessageBox.Show(this, message, "GALDALIX", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) AppInfo.OpenBrowser("https://developer.microsoft.com/microsoft-edge/webview2/");
+                string message = ex is WebView2RuntimeNotFoundException ? "Для работы нужен Microsoft Edge WebView2 Runtime. Открыть страницу Microsoft для установки?" : "Не удалось открыть приложение. Можно попробовать обновить Microsoft Edge WebView2 Runtime. Открыть страницу Microsoft?";
+                if (MessageBox.Show(this, message, "GALDALIX", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) AppInfo.OpenBrowser(AppInfo.RuntimePage);
             }
         }
         /// <summary>
