@@ -70,14 +70,27 @@ namespace Galdalix
             // WinForms docks controls in reverse order of addition, so the browser fills whatever
             // space the toolbar and status strip leave.
             tools.Dock = DockStyle.Top;
-// The download button stays hidden until a check finds a newer version. Only the main window
-// outside smoke mode gets update handling.
-if(!popup&&smoke==null){var updateMenu=new ToolStripMenuItem("Проверить обновления");updateMenu.Click+=async delegate{await CheckUpdate(true);};settings.DropDownItems.Add(updateMenu);update.Visible = false;update.ToolTipText="Сохраните установщик, закройте GALDALIX и запустите скачанный файл.";update.ForeColor=Color.White;update.Click+=async delegate{try{var core=web.CoreWebView2;if(core==null||!AppInfo.Trusted(core.Source)){MessageBox.Show(this,"Сначала откройте склад, затем повторите скачивание.","GALDALIX");return;}
-// The relative href resolves against the current page, which was just checked with
-// AppInfo.Trusted.
-await core.ExecuteScriptAsync("(function(){var a=document.createElement('a');a.href='/downloads/GALDALIX-Setup.exe';a.download='GALDALIX-Setup.exe';a.click();})()");}catch{if(!IsDisposed)MessageBox.Show(this,"Не удалось начать скачивание. Повторите попытку.","GALDALIX");}};tools.Items.Add(update);updateTimer.Tick+=async delegate{await CheckUpdate(false);};}
-// The first update check runs only after initialization, then the timer repeats it hourly.
-FormClosed += delegate { updateTimer.Dispose(); if (smokeTimeout != null) smokeTimeout.Stop(); web.Dispose(); }; Shown += async delegate { await Initialize(!popup); if (!popup && smoke == null && !IsDisposed) { updateTimer.Start(); await CheckUpdate(false); } };
+            // The download button stays hidden until a check finds a newer version. Only the main
+            // window outside smoke mode gets update handling.
+            if (!popup && smoke == null)
+            {
+                var updateMenu = new ToolStripMenuItem("Проверить обновления"); updateMenu.Click += async delegate { await CheckUpdate(true); }; settings.DropDownItems.Add(updateMenu);
+                update.Visible = false; update.ToolTipText = "Сохраните установщик, закройте GALDALIX и запустите скачанный файл."; update.ForeColor = Color.White;
+                update.Click += async delegate {
+                    try
+                    {
+                        var core = web.CoreWebView2;
+                        if (core == null || !AppInfo.Trusted(core.Source)) { MessageBox.Show(this, "Сначала откройте склад, затем повторите скачивание.", "GALDALIX"); return; }
+                        // The relative href resolves against the current page, which was just
+                        // checked with AppInfo.Trusted.
+                        await core.ExecuteScriptAsync("(function(){var a=document.createElement('a');a.href='/downloads/GALDALIX-Setup.exe';a.download='GALDALIX-Setup.exe';a.click();})()");
+                    }
+                    catch { if (!IsDisposed) MessageBox.Show(this, "Не удалось начать скачивание. Повторите попытку.", "GALDALIX"); }
+                };
+                tools.Items.Add(update); updateTimer.Tick += async delegate { await CheckUpdate(false); };
+            }
+            // The first update check runs only after initialization, then the timer repeats it hourly.
+            FormClosed += delegate { updateTimer.Dispose(); if (smokeTimeout != null) smokeTimeout.Stop(); web.Dispose(); }; Shown += async delegate { await Initialize(!popup); if (!popup && smoke == null && !IsDisposed) { updateTimer.Start(); await CheckUpdate(false); } };
         }
 
         [DataContract]
