@@ -7,6 +7,6 @@ namespace Galdalix
         /// does.
         /// </summary>
         internal const string PayloadSha256 =
-            "9af702dbaac1d9d65f4dd89ce5e4860d7e67fd404f21d2d88cac091299540db3";
+            "ad97e7a575598de6a9454f4e31eea13cf85ffcc72dfad795ca0e6f9f62e2719f";
     }
 }
